@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace GardeTo;
+
+public partial class App;
