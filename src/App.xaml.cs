@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace GardeTo;
 
 public partial class App;
